@@ -45,7 +45,7 @@ namespace MelvoDor
                         try
                         {
                             pdfInfo.m_PropArray = new List<MelvoDorInfo.MelvoDorPropInfo>();
-                            foreach (System.Collections.DictionaryEntry prop in reader.Info)
+                            foreach (KeyValuePair<string, string> prop in reader.Info)
                             {
                                 // The casts assume every Info key and value is a string. One
                                 // non-string entry ends the loop and leaves the properties
@@ -62,7 +62,7 @@ namespace MelvoDor
                             // Fields are only read here, so appearance streams are not
                             // regenerated.
                             form.GenerateAppearances = false;
-                            foreach (System.Collections.DictionaryEntry field in form.Fields)
+                            foreach (KeyValuePair<string, AcroFields.Item> field in form.Fields)
                             {
                                 string strKey = field.Key.ToString();
                                 MelvoDorInfo.MelvoDorFieldInfo.TPDFField nTipo = MelvoDorInfo.MelvoDorFieldInfo.TPDFField.TFieldUnknown;

@@ -232,9 +232,8 @@ namespace MelvoDor
             }
             if ((j1 & (int)TImportExportWhat.TEXFA) != 0)
             {
-                // The XFA block is always consumed but never assigned, so m_strXFA stays empty
-                // after a load.
                 ar.Read(out st3);
+                if ((m_nImportExportWhat & (int)TImportExportWhat.TEXFA) != 0) m_strXFA = st3;
             }
             if ((j1 & (int)TImportExportWhat.TEFields) != 0)
             {
