@@ -218,6 +218,7 @@ namespace MelvoDor
                         // Closing the stamper writes the output file. Any error from it goes to
                         // the outer catch, which leaves nRet at its current value.
                         stamper.Close();
+                        fileToCreate.Close();
                         reader.Close();
 
                         // This overrides the result of the fill step, so a caught fill error still
