@@ -146,10 +146,10 @@ namespace Tests
             Assert.Equal("Blu", Field(filled, "colore").FieldValue);
             Assert.Equal(new[] { "Giallo", "Blu" }, Field(filled, "colore").FieldListOpz);
 
-            // no data file: the template's fields unchanged
-            Ui.Run(() => nRet = melvo.CreatePDFFromTemplate(strTemplate, F("vuoto.pdf"), null));
+            // no data file, written over the same output: the template's fields unchanged
+            Ui.Run(() => nRet = melvo.CreatePDFFromTemplate(strTemplate, F("out.pdf"), null));
             Assert.Equal(1, nRet);
-            melvo.ReadPDFInfo(F("vuoto.pdf"), out filled);
+            melvo.ReadPDFInfo(F("out.pdf"), out filled);
             Assert.Equal("Mario", Field(filled, "nome").FieldValue);
 
             // a data file that can't be read: 0 and no output
