@@ -6,5 +6,6 @@ public static class Globals
     public static LanroRo.LanroRoClass pXLS;
     static Globals()
     {
+        pXLS = new LanroRo.LanroRoClass();
     }
 }
