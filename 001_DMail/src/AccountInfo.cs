@@ -1,5 +1,6 @@
 using System;
 using ActiveUp.Net.Mail;
+using Message = ActiveUp.Net.Mail.Message;
 using System.Windows.Forms;
 using System.IO;
 
