@@ -178,7 +178,17 @@ namespace Tests
             Assert.Equal("testo scritto", message.TextBody.Trim());
             Assert.Equal(Path.GetFileName(file), ((MimePart)message.Attachments.Single()).FileName);
 
-            Assert.False(Get(() => Send.SendMessage("proposto", "Corpo", file, Doc), Press("btnCancel")));
+            // a send that fails shows its error and leaves the dialog open, until Annulla
+            bool open = false;
+            List<string> boxes = new List<string>();
+            Assert.False(Get(() => Send.SendMessage("proposto", "Corpo", file, Doc), Press("btnCancel", f =>
+            {
+                Ui.Find<TextBox>(f, "txtTo").Text = "non valido";
+                Ui.Find<Button>(f, "btnSend").PerformClick();
+                open = f.Visible;
+            }), boxes));
+            Assert.True(open);
+            Assert.Single(boxes);
         }
 
         [Fact]

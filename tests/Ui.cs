@@ -13,7 +13,16 @@ namespace Tests
     /// </summary>
     public static class Ui
     {
+        // Mono's windows are seen from every thread, so the tests open them one call at a time
+        private static readonly object s_oneAtATime = new object();
+
         public static List<string> Run(Action call, Action<Form> answer = null)
+        {
+            lock (s_oneAtATime)
+                return RunAlone(call, answer);
+        }
+
+        private static List<string> RunAlone(Action call, Action<Form> answer)
         {
             List<string> boxes = new List<string>();
             HashSet<Form> answered = new HashSet<Form>();
@@ -28,13 +37,15 @@ namespace Tests
                         var text = f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                         if (text != null)
                         {
-                            boxes.Add((string)text.GetValue(f));
+                            if (answered.Add(f))
+                                boxes.Add((string)text.GetValue(f));
                             f.Close();
                         }
                         else if (answered.Add(f))
                         {
+                            // answered after this tick, so that a box the answer opens is closed too
                             if (answer != null)
-                                answer(f);
+                                f.BeginInvoke(answer, f);
                             else
                                 f.Close();
                         }
