@@ -9,8 +9,9 @@ if [ -n "$missing" ]; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing >/dev/null
 fi
-if [ ! -e /tmp/.X11-unix/X99 ]; then
-    (Xvfb :99 -screen 0 1280x1024x24 >/dev/null 2>&1 &)
+if ! { [ -f /tmp/.X99-lock ] && kill -0 $(cat /tmp/.X99-lock) 2>/dev/null; }; then
+    rm -f /tmp/.X99-lock /tmp/.X11-unix/X99
+    (Xvfb :99 -screen 0 1280x1024x24 </dev/null >/dev/null 2>&1 &)
     for i in $(seq 50); do [ -e /tmp/.X11-unix/X99 ] && break; sleep 0.2; done
 fi
 export DISPLAY=:99
