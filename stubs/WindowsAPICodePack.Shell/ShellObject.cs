@@ -35,6 +35,8 @@ namespace Microsoft.WindowsAPICodePack.Shell
     public class ShellThumbnail
     {
         private string m_strPath;
+        private Bitmap m_Bitmap;
+        private System.Windows.Size m_BitmapSize;
 
         internal ShellThumbnail(string strPath)
         {
@@ -45,30 +47,41 @@ namespace Microsoft.WindowsAPICodePack.Shell
 
         /// <summary>
         /// The picture of the file scaled to fit within CurrentSize, keeping its proportions;
-        /// null when the file is no picture that System.Drawing opens.
+        /// null when the file is no picture that System.Drawing opens. It is made once for each size,
+        /// since the caller reads it several times.
         /// </summary>
         public Bitmap Bitmap
         {
             get
             {
-                try
+                if (m_Bitmap == null || m_BitmapSize != CurrentSize)
                 {
-                    using (Image image = Image.FromFile(m_strPath))
+                    m_BitmapSize = CurrentSize;
+                    m_Bitmap = Make();
+                }
+                return m_Bitmap;
+            }
+        }
+
+        private Bitmap Make()
+        {
+            try
+            {
+                using (Image image = Image.FromFile(m_strPath))
+                {
+                    double nRatio = System.Math.Min(CurrentSize.Width / image.Width, CurrentSize.Height / image.Height);
+                    Bitmap bitmap = new Bitmap(System.Math.Max(1, (int)(image.Width * nRatio)), System.Math.Max(1, (int)(image.Height * nRatio)));
+                    using (Graphics g = Graphics.FromImage(bitmap))
                     {
-                        double nRatio = System.Math.Min(CurrentSize.Width / image.Width, CurrentSize.Height / image.Height);
-                        Bitmap bitmap = new Bitmap(System.Math.Max(1, (int)(image.Width * nRatio)), System.Math.Max(1, (int)(image.Height * nRatio)));
-                        using (Graphics g = Graphics.FromImage(bitmap))
-                        {
-                            g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                            g.DrawImage(image, 0, 0, bitmap.Width, bitmap.Height);
-                        }
-                        return bitmap;
+                        g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                        g.DrawImage(image, 0, 0, bitmap.Width, bitmap.Height);
                     }
+                    return bitmap;
                 }
-                catch (System.Exception)
-                {
-                    return null;
-                }
+            }
+            catch (System.Exception)
+            {
+                return null;
             }
         }
     }
