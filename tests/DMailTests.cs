@@ -85,6 +85,16 @@ namespace Tests
             return f => { fill?.Invoke(f); Ui.Find<Button>(f, button).PerformClick(); };
         }
 
+        /// <summary>Sets a property in the grid as the user's edit does, so that the grid tells the form.</summary>
+        static void Edit(PropertyGrid grid, string name, object value)
+        {
+            GridItem root = grid.SelectedGridItem;
+            while (root.Parent != null)
+                root = root.Parent;
+            GridItem item = root.GridItems.Cast<GridItem>().SelectMany(c => c.GridItems.Cast<GridItem>()).First(i => i.PropertyDescriptor.Name == name);
+            item.GetType().GetMethod("SetValue", new[] { typeof(object), typeof(string).MakeByRefType() }).Invoke(item, new object[] { value, null });
+        }
+
         [Fact]
         public void SettingsDialogSavesNewAccountAsDefault()
         {
@@ -109,6 +119,22 @@ namespace Tests
             // Annulla drops what was added
             Ui.Run(Config.ShowAccountConfigForm, Press("btnCancel", f => Ui.Find<Button>(f, "btnAdd").PerformClick()));
             Assert.Single(Config.Accounts);
+            // also where the registry holds no accounts yet
+            Config.Init(null, Key + @"\Vuota");
+            Config.Accounts.Clear();
+            Ui.Run(Config.ShowAccountConfigForm, Press("btnCancel", f => Ui.Find<Button>(f, "btnAdd").PerformClick()));
+            Assert.Empty(Config.Accounts);
+
+            // the account marked in the dialog becomes the one default
+            AccountInfo second = Account(NewAddress());
+            Use(account, second);
+            Ui.Run(Config.ShowAccountConfigForm, Press("btnOK", f =>
+            {
+                Ui.Find<ListBox>(f, "lstAccounts").SelectedIndex = 1;
+                Edit(Ui.Find<PropertyGrid>(f, "grdAccount"), "IsDefault", true);
+            }));
+            Config.LoadAccounts();
+            Assert.Equal(second.ID, Assert.Single(Config.Accounts, a => a.IsDefault).ID);
         }
 
         [Theory]
@@ -155,6 +181,22 @@ namespace Tests
             string folder = Get(() => Receive.SaveAllAttachedToTempFolder(Doc));
             Assert.Equal(new[] { "1" }, Directory.GetDirectories(folder).Select(Path.GetFileName));
             Assert.Equal("contenuto " + type, File.ReadAllText(Path.Combine(folder, "1", Path.GetFileName(file))));
+
+            // two attached messages without a file name are both kept
+            MimeMessage forward = new MimeMessage { Subject = "inoltro", Body = new Multipart("mixed") };
+            forward.From.Add(MailboxAddress.Parse(account.EmailAddress));
+            forward.To.Add(MailboxAddress.Parse(account.EmailAddress));
+            foreach (string subject in new[] { "primo", "secondo" })
+                ((Multipart)forward.Body).Add(new MessagePart { Message = new MimeMessage { Subject = subject, Body = new TextPart("plain") { Text = subject } },
+                    ContentDisposition = new ContentDisposition(ContentDisposition.Attachment) });
+            using (MailKit.Net.Smtp.SmtpClient smtp = new MailKit.Net.Smtp.SmtpClient())
+            {
+                smtp.Connect("localhost", 25, SecureSocketOptions.None);
+                smtp.Send(forward);
+            }
+            Inbox(account.EmailAddress, 3);
+            folder = Get(() => Receive.SaveAllAttachedToTempFolder(Doc));
+            Assert.Equal(new[] { "primo", "secondo" }, Directory.GetFiles(Path.Combine(folder, "2")).Select(f => MimeMessage.Load(f).Subject).OrderBy(t => t));
         }
 
         [Fact]

@@ -111,7 +111,7 @@ namespace Tests
         public void RowsCopyClearFilterAndChart()
         {
             string file = Tmp("b.xlsx");
-            Assert.Empty(Ui.Run(() =>
+            Assert.Single(Ui.Run(() =>
             {
                 X.CreateNewXLSFile();
                 X.CreateNewWorkbook(1);
@@ -146,7 +146,18 @@ namespace Tests
                 Assert.Equal(1, X.GetValueDouble(0, 10, 4, ref d, ref fmt, ref fml, false));
                 Assert.Equal(10, d);
 
+                // text again into a block merged already; a copy onto its own source reads it first
+                X.SetTextAsHead(0, "F1:G1", "Titolo", 0, true);
+                Assert.Equal(1, X.SetTextAsHead(0, "F1:G1", "Saldo", 0, true));
+                X.GetValueText(0, 1, 6, ref t, false);
+                Assert.Equal("Saldo", t);
+                for (int r = 1; r <= 3; r++)
+                    X.SetText(0, r, 8, "p" + r, 0, -1, -1, -1, -1, -1, false);
+                Assert.Equal(1, X.CopyRange(0, "H1:H3", "H2"));
+                Assert.Equal(new[] { "p1", "p1", "p2", "p3" }, Enumerable.Range(1, 4).Select(r => { X.GetValueText(0, r, 8, ref t, false); return t; }));
+
                 Assert.Equal(1, X.CreateNewAutofilter(0, "A1:C6"));
+                Assert.Equal(0, X.CreateNewChart(0, "B2:??", "Rotto", "", "", "", false, false, 0));   // its message is the one box; it is not saved
                 Assert.Equal(1, X.CreateNewChart(0, "A1:C6", "Grafico", "Bilancio", "Mesi", "Euro", false, true, 0));
                 Assert.Equal(1, X.SaveXLSFile(file, 1));
             }));

@@ -11,7 +11,7 @@ if [ -n "$missing" ]; then
 fi
 if ! { [ -f /tmp/.X99-lock ] && kill -0 $(cat /tmp/.X99-lock) 2>/dev/null; }; then
     rm -f /tmp/.X99-lock /tmp/.X11-unix/X99
-    (Xvfb :99 -screen 0 1280x1024x24 </dev/null >/dev/null 2>&1 &)
+    (Xvfb :99 -screen 0 1280x1024x24 -noreset </dev/null >/dev/null 2>&1 &)
     for i in $(seq 50); do [ -e /tmp/.X11-unix/X99 ] && break; sleep 0.2; done
 fi
 export DISPLAY=:99

@@ -1,12 +1,15 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
+using System.Xml.Serialization;
 
 namespace DMail
 {
     /// <summary>
     /// Configurazione degli account di posta: elenca Config.Accounts, aggiunge e rimuove account
-    /// e ne modifica le impostazioni; OK li salva nel registro, Annulla li ricarica da esso
+    /// e ne modifica le impostazioni; OK li salva nel registro, Annulla li riporta a come erano
+    /// all'apertura e li ricarica da esso
     /// </summary>
     public class AccountSettingsForm : Form
     {
@@ -17,6 +20,11 @@ namespace DMail
         private Button m_btnRemove;
         private Button m_btnOK;
         private Button m_btnCancel;
+        #endregion
+
+        #region Attributi
+        // gli account all'apertura (XML), ripristinati da Annulla anche se il registro non ne ha
+        private String m_strAccounts;
         #endregion
 
         #region Costruttore
@@ -38,19 +46,38 @@ namespace DMail
             CancelButton = m_btnCancel;
 
             m_lstAccounts.SelectedIndexChanged += (s, e) => m_grdAccount.SelectedObject = m_lstAccounts.SelectedItem;
-            // aggiorna il nome mostrato nell'elenco
-            m_grdAccount.PropertyValueChanged += (s, e) => m_lstAccounts.Items[m_lstAccounts.SelectedIndex] = m_lstAccounts.SelectedItem;
+            m_grdAccount.PropertyValueChanged += OnPropertyValueChanged;
             m_btnAdd.Click += OnAdd;
             m_btnRemove.Click += OnRemove;
             m_btnOK.Click += (s, e) => Config.SaveAccounts();
-            m_btnCancel.Click += (s, e) => Config.LoadAccounts();
+            m_btnCancel.Click += OnCancel;
 
+            StringWriter writer = new StringWriter();
+            new XmlSerializer(typeof(AccountSettings)).Serialize(writer, Config.Accounts);
+            m_strAccounts = writer.ToString();
             foreach (AccountInfo account in Config.Accounts)
                 m_lstAccounts.Items.Add(account);
         }
         #endregion
 
         #region Eventi
+        private void OnPropertyValueChanged(object sender, PropertyValueChangedEventArgs e)
+        {
+            // aggiorna il nome mostrato nell'elenco
+            m_lstAccounts.Items[m_lstAccounts.SelectedIndex] = m_lstAccounts.SelectedItem;
+            // l'account appena marcato predefinito diventa l'unico
+            if (e.ChangedItem.PropertyDescriptor.Name == "IsDefault" && (Boolean)e.ChangedItem.Value)
+                foreach (AccountInfo account in Config.Accounts)
+                    account.IsDefault = (account == m_lstAccounts.SelectedItem);
+        }
+
+        private void OnCancel(object sender, EventArgs e)
+        {
+            Config.Accounts.Clear();
+            Config.Accounts.AddRange((AccountSettings)new XmlSerializer(typeof(AccountSettings)).Deserialize(new StringReader(m_strAccounts)));
+            Config.LoadAccounts();
+        }
+
         private void OnAdd(object sender, EventArgs e)
         {
             AccountInfo account = new AccountInfo();

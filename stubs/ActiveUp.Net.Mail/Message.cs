@@ -34,14 +34,18 @@ namespace ActiveUp.Net.Mail
             m_entities.Add(new MimeKit.AttachmentCollection().Add(path));
         }
 
-        /// <summary>Writes each attachment into folder under its own file name.</summary>
+        /// <summary>Writes each attachment into folder under its own file name, numbered when it is taken.</summary>
         public void StoreToFolder(string folder)
         {
             foreach (MimeEntity entity in m_entities)
             {
                 MimePart part = entity as MimePart;
-                string name = part != null ? part.FileName : entity.ContentDisposition?.FileName;
-                using (FileStream stream = File.Create(Path.Combine(folder, Path.GetFileName(name ?? "message.eml"))))
+                string name = Path.GetFileName((part != null ? part.FileName : entity.ContentDisposition?.FileName) ?? "message.eml");
+                string path = Path.Combine(folder, name);
+                // a name already taken gets a number: "message (1).eml"
+                for (int n = 1; File.Exists(path); n++)
+                    path = Path.Combine(folder, Path.GetFileNameWithoutExtension(name) + " (" + n + ")" + Path.GetExtension(name));
+                using (FileStream stream = File.Create(path))
                 {
                     if (part != null)
                         part.Content.DecodeTo(stream);

@@ -223,7 +223,7 @@ namespace Syncfusion.XlsIO
                     s.SetAutoFilter(w.m_Filter);
                 if (wb is XSSFWorkbook)
                 {
-                    foreach (IChart chart in w.m_Charts)
+                    foreach (IChart chart in w.m_Charts.Where(c => c.DataRange != null))   // a chart whose range failed is left out
                         chart.Draw((XSSFSheet)s);
                     if (wb == m_Wb)
                         w.m_Charts.Clear();
@@ -607,8 +607,10 @@ namespace Syncfusion.XlsIO
 
         public void Merge()
         {
-            if (m_R2 > m_R1 || m_C2 > m_C1)
-                m_Sheet.Sheet.AddMergedRegion(new CellRangeAddress(m_R1, m_R2, m_C1, m_C2));
+            CellRangeAddress block = new CellRangeAddress(m_R1, m_R2, m_C1, m_C2);
+            // a block that is merged already stays as it is
+            if ((m_R2 > m_R1 || m_C2 > m_C1) && !m_Sheet.Sheet.MergedRegions.Any(m => m.FormatAsString() == block.FormatAsString()))
+                m_Sheet.Sheet.AddMergedRegion(block);
         }
 
         public void Clear(ExcelClearOptions options)
@@ -625,7 +627,8 @@ namespace Syncfusion.XlsIO
         public void CopyTo(IRange target, ExcelCopyRangeOptions options)
         {
             int dr = target.m_R1 - m_R1, dc = target.m_C1 - m_C1;
-            foreach (ICell c in Cells.ToList())
+            // from the end when the target lies after the source, so that each source cell is read before it is written
+            foreach (ICell c in (dr > 0 || dr == 0 && dc > 0 ? Cells.Reverse() : Cells).ToList())
             {
                 ICell d = Cell(c.RowIndex + dr, c.ColumnIndex + dc, true);
                 d.CellStyle = c.CellStyle;
