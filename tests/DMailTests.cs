@@ -119,10 +119,10 @@ namespace Tests
             // Annulla drops what was added
             Ui.Run(Config.ShowAccountConfigForm, Press("btnCancel", f => Ui.Find<Button>(f, "btnAdd").PerformClick()));
             Assert.Single(Config.Accounts);
-            // also where the registry holds no accounts yet
+            // also where the registry holds no accounts yet, closing the dialog by its close box
             Config.Init(null, Key + @"\Vuota");
             Config.Accounts.Clear();
-            Ui.Run(Config.ShowAccountConfigForm, Press("btnCancel", f => Ui.Find<Button>(f, "btnAdd").PerformClick()));
+            Ui.Run(Config.ShowAccountConfigForm, f => { Ui.Find<Button>(f, "btnAdd").PerformClick(); f.Close(); });
             Assert.Empty(Config.Accounts);
 
             // the account marked in the dialog becomes the one default

@@ -8,7 +8,7 @@ namespace DMail
 {
     /// <summary>
     /// Configurazione degli account di posta: elenca Config.Accounts, aggiunge e rimuove account
-    /// e ne modifica le impostazioni; OK li salva nel registro, Annulla li riporta a come erano
+    /// e ne modifica le impostazioni; OK li salva nel registro, altrimenti la chiusura li riporta a come erano
     /// all'apertura e li ricarica da esso
     /// </summary>
     public class AccountSettingsForm : Form
@@ -23,7 +23,7 @@ namespace DMail
         #endregion
 
         #region Attributi
-        // gli account all'apertura (XML), ripristinati da Annulla anche se il registro non ne ha
+        // gli account all'apertura (XML), ripristinati alla chiusura senza OK anche se il registro non ne ha
         private String m_strAccounts;
         #endregion
 
@@ -50,7 +50,7 @@ namespace DMail
             m_btnAdd.Click += OnAdd;
             m_btnRemove.Click += OnRemove;
             m_btnOK.Click += (s, e) => Config.SaveAccounts();
-            m_btnCancel.Click += OnCancel;
+            FormClosed += OnClosed;
 
             StringWriter writer = new StringWriter();
             new XmlSerializer(typeof(AccountSettings)).Serialize(writer, Config.Accounts);
@@ -71,8 +71,11 @@ namespace DMail
                     account.IsDefault = (account == m_lstAccounts.SelectedItem);
         }
 
-        private void OnCancel(object sender, EventArgs e)
+        private void OnClosed(object sender, FormClosedEventArgs e)
         {
+            // Annulla, Esc e la casella di chiusura scartano le modifiche
+            if (DialogResult == DialogResult.OK)
+                return;
             Config.Accounts.Clear();
             Config.Accounts.AddRange((AccountSettings)new XmlSerializer(typeof(AccountSettings)).Deserialize(new StringReader(m_strAccounts)));
             Config.LoadAccounts();

@@ -47,9 +47,6 @@ namespace MelvoDor
                             pdfInfo.m_PropArray = new List<MelvoDorInfo.MelvoDorPropInfo>();
                             foreach (KeyValuePair<string, string> prop in reader.Info)
                             {
-                                // The casts assume every Info key and value is a string. One
-                                // non-string entry ends the loop and leaves the properties
-                                // collected so far.
                                 pdfInfo.m_PropArray.Add(new MelvoDorInfo.MelvoDorPropInfo((string)prop.Key, (string)prop.Value));
                             }
                         }
