@@ -207,10 +207,10 @@ namespace Tests
             Ui.Run(() => Send.AutoSendMessage("a me stesso", "Corpo", null, Doc)).ForEach(Assert.Fail);
             Assert.Equal("a me stesso", Assert.Single(Inbox(account.EmailAddress, 1)).Subject);
 
-            string to = NewAddress(), file = Attachment("composto");
+            string to = NewAddress(), cc = NewAddress(), file = Attachment("composto");
             bool sent = Get(() => Send.SendMessage("proposto", "Corpo", file, Doc), Press("btnSend", f =>
             {
-                Ui.Find<TextBox>(f, "txtTo").Text = to;
+                Ui.Find<TextBox>(f, "txtTo").Text = to + "; " + cc + ";";
                 Ui.Find<TextBox>(f, "txtObject").Text = "scritto";
                 Ui.Find<TextBox>(f, "txtBody").Text = "testo scritto";
             }));
@@ -219,6 +219,7 @@ namespace Tests
             Assert.Equal("scritto", message.Subject);
             Assert.Equal("testo scritto", message.TextBody.Trim());
             Assert.Equal(Path.GetFileName(file), ((MimePart)message.Attachments.Single()).FileName);
+            Assert.Equal("scritto", Assert.Single(Inbox(cc, 1)).Subject);
 
             // a send that fails shows its error and leaves the dialog open, until Annulla
             bool open = false;

@@ -171,11 +171,13 @@ namespace DMail
             // client is created.
             if (!m_bRememberPassword && String.IsNullOrEmpty(password))
             {
-                AccountAskPassword dlg = new AccountAskPassword();
-                DialogResult dr = dlg.ShowDialog();
-                if (dr != DialogResult.OK)
-                    return false;
-                password = dlg.Password;
+                using (AccountAskPassword dlg = new AccountAskPassword())
+                {
+                    DialogResult dr = dlg.ShowDialog();
+                    if (dr != DialogResult.OK)
+                        return false;
+                    password = dlg.Password;
+                }
             }
 
             // An unknown account type throws only after the password has been obtained.
@@ -343,8 +345,10 @@ namespace DMail
                 message.From.Email = m_strEmailAddress;
                 String tokens = ",;";
                 String[] recipients = recipient.Split(tokens.ToCharArray());
+                // Empty entries, as after a trailing separator, are skipped and spaces trimmed.
                 foreach (String r in recipients)
-                    message.To.Add(r);
+                    if (!String.IsNullOrWhiteSpace(r))
+                        message.To.Add(r.Trim());
                 message.Subject = subject;
                 message.BodyText.Text = body;
                 // attachments must not be null. An empty array sends no attachments.
@@ -371,11 +375,13 @@ namespace DMail
                 // is sent.
                 if (!outRememberPassword && String.IsNullOrEmpty(outPassword))
                 {
-                    AccountAskPassword dlg = new AccountAskPassword();
-                    DialogResult dr = dlg.ShowDialog();
-                    if (dr != DialogResult.OK)
-                        return null;
-                    outPassword = dlg.Password;
+                    using (AccountAskPassword dlg = new AccountAskPassword())
+                    {
+                        DialogResult dr = dlg.ShowDialog();
+                        if (dr != DialogResult.OK)
+                            return null;
+                        outPassword = dlg.Password;
+                    }
                 }
 
                 switch (OutgoingEncryption)
