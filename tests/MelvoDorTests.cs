@@ -152,6 +152,12 @@ namespace Tests
             melvo.ReadPDFInfo(F("out.pdf"), out filled);
             Assert.Equal("Mario", Field(filled, "nome").FieldValue);
 
+            // a value that the check box can't take: the error is shown and 0 returned
+            info.m_AcroFields = info.m_AcroFields.Select(f => f.FieldKey == "socio" ? new MelvoDorInfo.MelvoDorFieldInfo(f.FieldType, "socio", new string('x', 200)) : f).ToList();
+            info.ExportDataToFile(strData, W.TEFields);
+            Assert.Single(Ui.Run(() => nRet = melvo.CreatePDFFromTemplate(strTemplate, F("out.pdf"), strData)));
+            Assert.Equal(0, nRet);
+
             // a data file that can't be read: 0 and no output
             File.WriteAllText(F("rotto.bin"), "x");
             Ui.Run(() => nRet = melvo.CreatePDFFromTemplate(strTemplate, F("rotto.pdf"), F("rotto.bin")));

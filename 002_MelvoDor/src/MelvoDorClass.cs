@@ -148,6 +148,8 @@ namespace MelvoDor
 
             if (!String.IsNullOrEmpty(strFileNameTemplate) && !String.IsNullOrEmpty(strFileToCreate))
             {
+                PdfReader reader = null;
+                FileStream fileToCreate = null;
                 try
                 {
                     // Leggo le informazioni del file da inserire
@@ -163,10 +165,10 @@ namespace MelvoDor
                         }
                     }
 
-                    PdfReader reader = new PdfReader(strFileNameTemplate);
+                    reader = new PdfReader(strFileNameTemplate);
                     if (reader != null)
                     {
-                        FileStream fileToCreate = new FileStream(strFileToCreate, System.IO.FileMode.Create);
+                        fileToCreate = new FileStream(strFileToCreate, System.IO.FileMode.Create);
 
                         // The true argument opens the stamper in append mode, so the changes are
                         // added as an incremental update to the template bytes.
@@ -213,18 +215,21 @@ namespace MelvoDor
                             MessageBox.Show("Errore durante la generazione documento", e.ToString());
                         }
                         // Closing the stamper writes the output file. Any error from it goes to
-                        // the outer catch, which leaves nRet at its current value.
+                        // the outer catch, which returns 0.
                         stamper.Close();
-                        fileToCreate.Close();
-                        reader.Close();
-
-                        // This overrides the result of the fill step, so a caught fill error still
-                        // returns 1.
-                        nRet = 1;
                     }
                 }
                 catch (Exception)
                 {
+                    nRet = 0;
+                }
+                finally
+                {
+                    // The output and the template are released on every path.
+                    if (fileToCreate != null)
+                        fileToCreate.Close();
+                    if (reader != null)
+                        reader.Close();
                 }
             }
 
