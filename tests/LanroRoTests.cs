@@ -179,7 +179,7 @@ namespace Tests
         [Fact]
         public void SavesSheetAsCsvWorkbookAsXmlAndXltx()
         {
-            string csv = Tmp("c.csv"), xml = Tmp("c.xml"), xltx = Tmp("c.xltx");
+            string csv = Tmp("c.csv"), xml = Tmp("c.xml"), xltx = Tmp("c.xltx"), xltm = Tmp("c.xltm");
             Assert.Empty(Ui.Run(() =>
             {
                 Build();
@@ -188,6 +188,8 @@ namespace Tests
                 Assert.Equal(1, X.SaveXLSFileAsXML(xml));
                 Build();
                 Assert.Equal(1, X.SaveXLSFileAsXLTX(xltx));
+                Build();
+                Assert.Equal(1, X.SaveXLSFileAsXLTM(xltm));
                 Assert.Equal(1, X.OpenXLSFile(xltx));
                 string t = null;
                 X.GetFormula(0, 4, 2, ref t, false);
@@ -213,6 +215,9 @@ namespace Tests
 
             OPCPackage pkg = OPCPackage.Open(xltx, PackageAccess.READ);
             Assert.Single(pkg.GetPartsByContentType("application/vnd.openxmlformats-officedocument.spreadsheetml.template.main+xml"));
+            pkg.Revert();
+            pkg = OPCPackage.Open(xltm, PackageAccess.READ);
+            Assert.Single(pkg.GetPartsByContentType("application/vnd.ms-excel.template.macroEnabled.main+xml"));
             pkg.Revert();
         }
 

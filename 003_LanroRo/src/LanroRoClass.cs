@@ -359,8 +359,8 @@ namespace LanroRo
             return RetValue;
         }
         /// <summary>
-        /// Returns 1 whenever an engine exists and NumSheets is positive, even if Create threw and
-        /// the message box was shown.
+        /// Returns 1 when an engine exists, NumSheets is positive and the workbook was created; if
+        /// Create threw, the message box is shown and 0 returned.
         /// </summary>
         public int CreateNewWorkbook(int NumSheets)
         {
@@ -368,13 +368,20 @@ namespace LanroRo
             {
                 try
                 {
-                    // The new workbook replaces _Workbook without closing an earlier one, and
-                    // _Worksheet still points at the old sheet until CurrWorksheet is set.
+                    // An earlier workbook is closed first, and no current sheet is left until
+                    // CurrWorksheet is set.
+                    _Worksheet = null;
+                    if (_Workbook != null)
+                    {
+                        _Workbook.Close();
+                        _Workbook = null;
+                    }
                     _Workbook = ExApp.Workbooks.Create(NumSheets);
                 }
                 catch (Exception ex)
                 {
                     MessageBox.Show(ex.Message);
+                    return 0;
                 }
                 return 1;
             }
@@ -651,7 +658,7 @@ namespace LanroRo
                     // 3, the 1-based row is 4, so the insert lands at row 5. With nRow -1 and
                     // bBase0 the target is row 1, which puts the new rows before the first row.
                     oWorksheet.InsertRow(bBase0 ? nRow + 2 : nRow + 1, nCount,
-                        bCopyFormatFromPrev ? default(Excel.ExcelInsertOptions) : Excel.ExcelInsertOptions.FormatAsAfter);
+                        bCopyFormatFromPrev ? Excel.ExcelInsertOptions.FormatAsBefore : Excel.ExcelInsertOptions.FormatAsAfter);
                     RetValue = 1;
                 }
             }
@@ -1332,8 +1339,8 @@ namespace LanroRo
                 if ((range1 != null) && (!range1.IsBlank))
                 {
                     // These first reads give a fallback result, and the type checks below
-                    // overwrite them; RetValue is already 1 here, so a text cell that fails to
-                    // parse still returns 1 with dVal reset to 0.
+                    // overwrite them; a text cell that fails to parse returns 0 with dVal reset
+                    // to 0.
                     dVal = range1.Number;
                     strValFormula = range1.Formula;
                     strValFormat = range1.NumberFormat;
@@ -1374,9 +1381,9 @@ namespace LanroRo
                         strValFormula = strValFormula.Replace(" ", "");
                         if (!double.TryParse(strValFormula, style, culture, out dVal))
                         {
-                            // dVal goes back to 0, but RetValue stays 1 from the fallback step
-                            // above.
+                            // dVal goes back to 0 and the result is 0, as in GetValueDouble.
                             dVal = 0;
+                            RetValue = 0;
                         }
                         else
                         {
@@ -1492,10 +1499,9 @@ namespace LanroRo
             {
                 try
                 {
-                    // This sets the same version and save type as the XLTX method, so the output
-                    // is written the same way as XLTX.
+                    // The same version as the XLTX method, saved as a macro-enabled template.
                     WorkBook.Version = Excel.ExcelVersion.Excel2007;
-                    WorkBook.SaveAs(strFileName, Excel.ExcelSaveType.SaveAsTemplate);
+                    WorkBook.SaveAs(strFileName, Excel.ExcelSaveType.SaveAsMacroTemplate);
                     CleanApp();
                     RetValue = 1;
                 }

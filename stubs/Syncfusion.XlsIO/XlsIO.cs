@@ -1,6 +1,6 @@
 // Stands in for Syncfusion.XlsIO (a paid library that is not served here) for 003_LanroRo: only the
 // types and members that LanroRoClass calls, written from those calls. The work is handed on to NPOI
-// 2.7.2: HSSF for .xls, XSSF for .xlsx/.xltx, NPOI's evaluator for formula results, its DataFormatter
+// 2.7.2: HSSF for .xls, XSSF for .xlsx/.xltx/.xltm, NPOI's evaluator for formula results, its DataFormatter
 // for the displayed texts and its XSSF chart API for charts (drawn when the workbook is saved as
 // .xlsx; an .xls keeps no chart). The Excel 2003 XML spreadsheet and the text file of a sheet are
 // written here. The I-names are kept for the callers but are classes: each has one implementation.
@@ -38,7 +38,7 @@ namespace Syncfusion.XlsIO
     #region Enums
     public enum ExcelOpenType { Automatic }
     public enum ExcelParseOptions { Default }
-    public enum ExcelSaveType { SaveAsTemplate }
+    public enum ExcelSaveType { SaveAsTemplate, SaveAsMacroTemplate }
     public enum ExcelXmlSaveType { MSExcel }
     public enum ExcelCopyRangeOptions { All }
     public enum ExcelVersion { Excel97to2003, Excel2007 }
@@ -128,11 +128,12 @@ namespace Syncfusion.XlsIO
 
         public void SaveAs(string file) => Write(file, Output(Version == ExcelVersion.Excel97to2003));
 
-        /// <summary>An .xltx: an .xlsx whose workbook part has the template content type.</summary>
+        /// <summary>An .xltx or .xltm: an .xlsx whose workbook part has the (macro-enabled) template content type.</summary>
         public void SaveAs(string file, ExcelSaveType type)
         {
             XSSFWorkbook wb = (XSSFWorkbook)Output(false);
-            wb.GetPackagePart().ContentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.template.main+xml";
+            wb.GetPackagePart().ContentType = type == ExcelSaveType.SaveAsMacroTemplate ? "application/vnd.ms-excel.template.macroEnabled.main+xml"
+                : "application/vnd.openxmlformats-officedocument.spreadsheetml.template.main+xml";
             Write(file, wb);
         }
 
