@@ -14,10 +14,11 @@ static class Module1
     /// </summary>
     internal static unsafe int GetFileBitmap(sbyte* szFileName, int nWidth, int nHeight, int* hBmp)
     {
+        Microsoft.WindowsAPICodePack.Shell.ShellObject shellobject = null;
         try
         {
             string filePath = new string(szFileName);
-            Microsoft.WindowsAPICodePack.Shell.ShellObject shellobject = Microsoft.WindowsAPICodePack.Shell.ShellObject.FromParsingName(filePath);
+            shellobject = Microsoft.WindowsAPICodePack.Shell.ShellObject.FromParsingName(filePath);
 
             if (shellobject != null)
             {
@@ -84,6 +85,9 @@ static class Module1
                         g.DrawImage(shellobject.Thumbnail.Bitmap, rcImage);
 
                         *hBmp = (int)oBitmap.GetHbitmap();
+                        g.Dispose();
+                        bgBrush.Dispose();
+                        oBitmap.Dispose();
                     }
 
                     return 1;
@@ -92,6 +96,11 @@ static class Module1
 
         } // try
         catch { }
+        finally
+        {
+            if (shellobject != null)
+                shellobject.Dispose();
+        }
 
         // Any exception, including a bad path, ends here as failure.
         return 0;

@@ -8,7 +8,7 @@ using System.IO;
 namespace Microsoft.WindowsAPICodePack.Shell
 {
     /// <summary>A file or folder of the file system, found by its path.</summary>
-    public class ShellObject
+    public class ShellObject : System.IDisposable
     {
         private ShellThumbnail m_Thumbnail;
 
@@ -28,6 +28,12 @@ namespace Microsoft.WindowsAPICodePack.Shell
         public ShellThumbnail Thumbnail
         {
             get { return m_Thumbnail; }
+        }
+
+        /// <summary>Releases the thumbnail bitmap made for this object.</summary>
+        public void Dispose()
+        {
+            m_Thumbnail.Release();
         }
     }
 
@@ -61,6 +67,13 @@ namespace Microsoft.WindowsAPICodePack.Shell
                 }
                 return m_Bitmap;
             }
+        }
+
+        internal void Release()
+        {
+            if (m_Bitmap != null)
+                m_Bitmap.Dispose();
+            m_Bitmap = null;
         }
 
         private Bitmap Make()
