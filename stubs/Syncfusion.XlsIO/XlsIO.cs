@@ -1,4 +1,4 @@
-// Stands in for Syncfusion.XlsIO (a paid library that is not served here) for 003_LanroRo: only the
+// Stands in for Syncfusion.XlsIO (a paid library that is not served here) for LanroRo: only the
 // types and members that LanroRoClass calls, written from those calls. The work is handed on to NPOI
 // 2.7.2: HSSF for .xls, XSSF for .xlsx/.xltx/.xltm, NPOI's evaluator for formula results, its DataFormatter
 // for the displayed texts and its XSSF chart API for charts (drawn when the workbook is saved as
