@@ -87,7 +87,7 @@ static class Program
                 // thumb FILE WIDTH HEIGHT, called as a native caller does
                 IntPtr name = Marshal.StringToHGlobalAnsi(a[1]);
                 int hBmp = 0;
-                int ret = Module1.GetFileBitmap((sbyte*)name, int.Parse(a[2]), int.Parse(a[3]), &hBmp);
+                int ret = Thumbnails.GetFileBitmap((sbyte*)name, int.Parse(a[2]), int.Parse(a[3]), &hBmp);
                 Marshal.FreeHGlobal(name);
                 Console.WriteLine("GetFileBitmap: " + ret + ", handle " + hBmp);
                 return 0;

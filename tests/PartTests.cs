@@ -14,7 +14,7 @@ namespace Tests
         {
             IntPtr szFile = Marshal.StringToHGlobalAnsi(strFile);
             int h = 7;
-            int nRet = Module1.GetFileBitmap((sbyte*)szFile, nWidth, nHeight, &h);
+            int nRet = Thumbnails.GetFileBitmap((sbyte*)szFile, nWidth, nHeight, &h);
             Marshal.FreeHGlobal(szFile);
             hBmp = h;
             return nRet;

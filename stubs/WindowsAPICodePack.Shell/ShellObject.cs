@@ -1,6 +1,6 @@
 // Plain stand-in for the Windows shell as reached through Microsoft.WindowsAPICodePack.Shell
 // (Windows API Code Pack), which no package registry serves and whose shell is not on these
-// machines. It holds only what Part's Module1 calls: a shell object parsed from a file path
+// machines. It holds only what Part's Thumbnails calls: a shell object parsed from a file path
 // and its thumbnail, made with System.Drawing from the picture the file holds.
 using System.Drawing;
 using System.IO;

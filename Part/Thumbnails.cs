@@ -6,7 +6,7 @@ using System.Windows.Forms;
 /// <summary>
 /// Exposes shell thumbnails to callers that pass raw pointers and expect a bitmap handle back.
 /// </summary>
-static class Module1
+static class Thumbnails
 {
     /// <summary>
     /// Returns 1 and writes an HBITMAP to hBmp on success; returns 0 on any failure, leaving hBmp
