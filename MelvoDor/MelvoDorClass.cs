@@ -47,7 +47,7 @@ namespace MelvoDor
                             pdfInfo.m_PropArray = new List<MelvoDorInfo.MelvoDorPropInfo>();
                             foreach (KeyValuePair<string, string> prop in reader.Info)
                             {
-                                pdfInfo.m_PropArray.Add(new MelvoDorInfo.MelvoDorPropInfo((string)prop.Key, (string)prop.Value));
+                                pdfInfo.m_PropArray.Add(new MelvoDorInfo.MelvoDorPropInfo(prop.Key, prop.Value));
                             }
                         }
                         catch (Exception)
@@ -61,7 +61,7 @@ namespace MelvoDor
                             form.GenerateAppearances = false;
                             foreach (KeyValuePair<string, AcroFields.Item> field in form.Fields)
                             {
-                                string strKey = field.Key.ToString();
+                                string strKey = field.Key;
                                 MelvoDorInfo.MelvoDorFieldInfo.TPDFField nTipo = MelvoDorInfo.MelvoDorFieldInfo.TPDFField.TFieldUnknown;
                                 string strValue = "";
                                 // Each branch reads the value with GetField and differs only in
@@ -105,20 +105,20 @@ namespace MelvoDor
                                         strValue = form.GetField(strKey);
                                         break;
                                 }
-                                MelvoDorInfo.MelvoDorFieldInfo nField = new MelvoDorInfo.MelvoDorFieldInfo(nTipo, field.Key.ToString(), strValue);
+                                MelvoDorInfo.MelvoDorFieldInfo fieldInfo = new MelvoDorInfo.MelvoDorFieldInfo(nTipo, strKey, strValue);
                                 // Display texts of list or combo options are kept. When the field
                                 // has no options, the list stays empty.
                                 String[] sValues = form.GetListOptionDisplay(strKey);
                                 if (sValues != null && sValues.GetLength(0) > 0)
                                 {
-                                    List<string> j = new List<string>();
+                                    List<string> listOptions = new List<string>();
                                     for (int nOpz = 0; nOpz < sValues.GetLength(0); nOpz++)
                                     {
-                                        j.Add(sValues[nOpz]);
+                                        listOptions.Add(sValues[nOpz]);
                                     }
-                                    nField.FieldListOpz = j;
+                                    fieldInfo.FieldListOpz = listOptions;
                                 }
-                                pdfInfo.m_AcroFields.Add(nField);
+                                pdfInfo.m_AcroFields.Add(fieldInfo);
                             }
                             nRet = 1;
                         }

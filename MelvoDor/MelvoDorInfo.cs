@@ -181,9 +181,9 @@ namespace MelvoDor
             uint nVersion;
 
             int ii, jj, kk, nn, nnCounter;
-            string st1, st2, st3;
-            int j1 = (int)TImportExportWhat.TENone;
-            int i1;
+            string strKey, strValue, strXFA;
+            int nStoredWhat = (int)TImportExportWhat.TENone;
+            int nFieldType;
             string stOpz;
             int jNumOpz;
             MelvoDorFieldInfo.TPDFField nTipoCF;
@@ -199,8 +199,8 @@ namespace MelvoDor
             
             // The mask read here is the one stored in the file. It decides which blocks exist,
             // while m_nImportExportWhat only decides whether each block is kept or discarded.
-            ar.Read(out j1);
-            if ((j1 & (int)TImportExportWhat.TEProp) != 0)
+            ar.Read(out nStoredWhat);
+            if ((nStoredWhat & (int)TImportExportWhat.TEProp) != 0)
             {
                 if ((m_nImportExportWhat & (int)TImportExportWhat.TEProp) != 0)
                 {
@@ -210,9 +210,9 @@ namespace MelvoDor
                     {
                         for (ii = 0; ii < jj; ii++)
                         {
-                            ar.Read(out st1);
-                            ar.Read(out st2);
-                            m_PropArray.Add(new MelvoDorPropInfo(st1, st2));
+                            ar.Read(out strKey);
+                            ar.Read(out strValue);
+                            m_PropArray.Add(new MelvoDorPropInfo(strKey, strValue));
                         }
                     }
                 }
@@ -224,18 +224,18 @@ namespace MelvoDor
                     {
                         for (kk = 0; kk < jj; kk++)
                         {
-                            ar.Read(out st1);
-                            ar.Read(out st2);
+                            ar.Read(out strKey);
+                            ar.Read(out strValue);
                         }
                     }
                 }
             }
-            if ((j1 & (int)TImportExportWhat.TEXFA) != 0)
+            if ((nStoredWhat & (int)TImportExportWhat.TEXFA) != 0)
             {
-                ar.Read(out st3);
-                if ((m_nImportExportWhat & (int)TImportExportWhat.TEXFA) != 0) m_strXFA = st3;
+                ar.Read(out strXFA);
+                if ((m_nImportExportWhat & (int)TImportExportWhat.TEXFA) != 0) m_strXFA = strXFA;
             }
-            if ((j1 & (int)TImportExportWhat.TEFields) != 0)
+            if ((nStoredWhat & (int)TImportExportWhat.TEFields) != 0)
             {
                 if ((m_nImportExportWhat & (int)TImportExportWhat.TEFields) != 0)
                 {
@@ -243,11 +243,11 @@ namespace MelvoDor
                     ar.Read(out nnCounter);
                     for (nn = 0; nn < nnCounter; nn++)
                     {
-                        ar.Read(out i1);
-                        nTipoCF = (MelvoDorFieldInfo.TPDFField)i1;
-                        ar.Read(out st1);
-                        ar.Read(out st2);
-                        newField = new MelvoDorFieldInfo(nTipoCF, st1, st2);
+                        ar.Read(out nFieldType);
+                        nTipoCF = (MelvoDorFieldInfo.TPDFField)nFieldType;
+                        ar.Read(out strKey);
+                        ar.Read(out strValue);
+                        newField = new MelvoDorFieldInfo(nTipoCF, strKey, strValue);
                         ar.Read(out jNumOpz);
                         // A zero or negative option count reads no options.
                         for (jj = 0; jj < jNumOpz; jj++)
@@ -260,18 +260,17 @@ namespace MelvoDor
                 }
                 else
                 { //legge e scarta
-                    int nCounter = 0;
-                    ar.Read(out nCounter);
-                    nnCounter = nCounter;
+                    nnCounter = 0;
+                    ar.Read(out nnCounter);
                     for (nn = 0; nn < nnCounter; nn++)
                     {
-                        ar.Read(out i1);
-                        ar.Read(out st1);
-                        ar.Read(out st1);
+                        ar.Read(out nFieldType);
+                        ar.Read(out strKey);
+                        ar.Read(out strValue);
                         ar.Read(out kk);
                         for (jj = 0; jj < kk; jj++)
                         {
-                            ar.Read(out st1);
+                            ar.Read(out stOpz);
                         }
                     }
                 }
