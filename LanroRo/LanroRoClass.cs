@@ -1144,9 +1144,9 @@ namespace LanroRo
                     Excel.IRange range1 = oWorksheet.Range[bBase0 ? nRow + 1 : nRow, bBase0 ? nCol + 1 : nCol];
                     if (range1 != null)
                     {
-                        // Value is read through object and ToString; an exception here is caught,
+                        // Value is read through ToString; an exception here is caught,
                         // shown to the user, and the method returns 0 with an empty string.
-                        strText = ((object)range1.Value).ToString();
+                        strText = range1.Value.ToString();
                         RetValue = 1;
                     }
                 }
@@ -1215,7 +1215,7 @@ namespace LanroRo
                     {
                         // Value2 keeps the stored type, so a date or number turns into its default
                         // ToString text and not the displayed text.
-                        strText = ((object)range1.Value2).ToString();
+                        strText = range1.Value2.ToString();
                         RetValue = 1;
                     }
                 }
@@ -1287,7 +1287,7 @@ namespace LanroRo
                             System.Globalization.NumberStyles style = System.Globalization.NumberStyles.Currency;
                             // strValFormula is reused to hold the raw text being parsed, so after
                             // this branch it carries the spaceless cell text, not a formula.
-                            strValFormula = ((object)range1.Value2).ToString();
+                            strValFormula = range1.Value2.ToString();
                             strValFormula = strValFormula.Replace(" ", "");
                             if (!double.TryParse(strValFormula, style, culture, out dVal))
                             {
@@ -1312,8 +1312,8 @@ namespace LanroRo
         }
 
         /// <summary>
-        /// Get numerical value from a cell with address "strRange001". This address is of style "A1", "B2",
-        /// "AB3", without "$" sign. In contrast to other similar functions, the "strRange001"
+        /// Get numerical value from a cell with address "strRange". This address is of style "A1", "B2",
+        /// "AB3", without "$" sign. In contrast to other similar functions, the "strRange"
         /// is independent in displaying first as row or first as column.
         /// Address can be for just one cell, or one row, or one column.
         /// If the cell is a number or formula returning a number, then value is extracted as double.
@@ -1377,7 +1377,7 @@ namespace LanroRo
                         System.Globalization.NumberStyles style = System.Globalization.NumberStyles.Currency;
                         // As in GetValueDouble, the raw text is kept in strValFormula with its
                         // spaces removed.
-                        strValFormula = ((object)range1.Value2).ToString();
+                        strValFormula = range1.Value2.ToString();
                         strValFormula = strValFormula.Replace(" ", "");
                         if (!double.TryParse(strValFormula, style, culture, out dVal))
                         {

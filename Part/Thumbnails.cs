@@ -59,8 +59,8 @@ static class Thumbnails
                         // The smaller ratio fits the whole thumbnail inside the target; e.g.
                         // 200x100 into 400x400 gives ratio 2, drawn 400x200.
                         double nRatio = Math.Min(
-                            (double)nWidth / (double)shellobject.Thumbnail.Bitmap.Width,
-                            (double)nHeight / (double)shellobject.Thumbnail.Bitmap.Height);
+                            (double)nWidth / shellobject.Thumbnail.Bitmap.Width,
+                            (double)nHeight / shellobject.Thumbnail.Bitmap.Height);
 
                         System.Drawing.Bitmap oBitmap = new System.Drawing.Bitmap(nWidth, nHeight);
                         System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(oBitmap);
